@@ -10,6 +10,7 @@ using Org.BouncyCastle.Crypto.Prng;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Asn1.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace Ec2GenerateCertificate
 {
