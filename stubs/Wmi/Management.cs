@@ -42,7 +42,7 @@ namespace System.Management
 
     public class ManagementScope
     {
-        public ManagementPath Path { get; set; } = new ManagementPath(@"\\.\root\cimv2");
+        public ManagementPath Path { get; set; }
 
         public void Connect()
         {
