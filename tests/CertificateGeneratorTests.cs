@@ -24,6 +24,7 @@ namespace Tests
                 Assert.NotNull(cert);
                 Assert.Equal(subject, cert.Subject);
                 Assert.Equal(cert.Subject, cert.Issuer);
+                Assert.Equal(2048, cert.PublicKey.Key.KeySize);
                 Assert.Equal(start, cert.NotBefore.ToUniversalTime());
                 Assert.Equal(expire, cert.NotAfter.ToUniversalTime());
                 Assert.False(cert.Extensions.OfType<X509BasicConstraintsExtension>().Single().CertificateAuthority);

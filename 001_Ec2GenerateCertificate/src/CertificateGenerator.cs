@@ -36,8 +36,8 @@ namespace Ec2GenerateCertificate
             // This first portion generates the certificate
 
             RsaKeyPairGenerator kpg = new RsaKeyPairGenerator();
-            // The key pair is 1024-bit RSA seeded from the Windows CryptoAPI generator.
-            kpg.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), 1024));
+            // The key pair is 2048-bit RSA seeded from the Windows CryptoAPI generator.
+            kpg.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), 2048));
             AsymmetricCipherKeyPair akp = kpg.GenerateKeyPair();
             X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
             X509V1CertificateGenerator v1gen = new X509V1CertificateGenerator();

@@ -142,8 +142,9 @@ namespace Ec2ConfigureRDP
                 InstanceMetaDataHndlr instanceMetaDataHndlr = new InstanceMetaDataHndlr();
                 content = instanceMetaDataHndlr.GetMetaData("meta-data/instance-id", true);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogIt("Error reading instance-id from instance meta-data: " + e.Message);
                 // Returning null lets Execute build a subject ending in "CN=" with no identifier,
                 // so a certificate is still generated without an instance ID.
                 return null;

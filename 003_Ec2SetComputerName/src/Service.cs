@@ -37,9 +37,11 @@ namespace Ec2SetComputerName {
                     obj = new InstanceMetaDataHndlr();
                     localip = obj.GetMetaData("meta-data/local-ipv4", true, 5, 10000);
                 }
-                catch (Exception) {
-                    // When the metadata service cannot be reached, the plugin quits without
-                    // logging anything and leaves the name as it is.
+                catch (Exception ex) {
+                    // When the metadata service cannot be reached, the plugin logs why, quits
+                    // and leaves the name as it is.
+                    LogIt(("[Exception] \'" 
+                                + (ex.Message + "\'")));
                     return;
                 }
                 // Split to 4 parts
