@@ -40,15 +40,14 @@ namespace Ec2SetComputerName {
                 catch (Exception ex) {
                     // When the metadata service cannot be reached, the plugin logs why, quits
                     // and leaves the name as it is.
-                    LogIt(("[Exception] \'" 
-                                + (ex.Message + "\'")));
+                    LogIt("[Exception] '" + ex.Message + "'");
                     return;
                 }
                 // Split to 4 parts
                 char[] split = {'.'};
                 string[] localParts = localip.Split(split);
                 // Validate the IP is a valid IP Address
-                if ((localParts.Length != 4)) {
+                if (localParts.Length != 4) {
                     System.Console.WriteLine("Invalid IP Address returned by Meta-data service!");
                     return;
                 }
@@ -65,23 +64,19 @@ namespace Ec2SetComputerName {
                 {
                     // Proceed to rename (now that new name has been verified)
                     string newName = sb.ToString();
-                    LogIt(("Hostname : " 
-                                + newName));
+                    LogIt("Hostname : " + newName);
                     string curName = Dns.GetHostName();
-                    LogIt(("Current computer Hostname : " 
-                                + curName));
+                    LogIt("Current computer Hostname : " + curName);
                     // don't attempt to rename if the name is already set. (reboot again... ) 
-                    if ((curName.ToLower() == newName.ToLower())) {
+                    if (curName.ToLower() == newName.ToLower()) {
                         Logger.LogWriter.Instance().WriteToLog("Hostname is already set.");
                         return;
                     }
-                    LogIt(("Attempting to rename host to: " 
-                                + newName));
+                    LogIt("Attempting to rename host to: " + newName);
                     // The WMI path uses the name the machine has right now, so the Rename call
                     // goes to the live ComputerSystem instance. It is not built from the DNS host
                     // name read above.
-                    string qPath = ("Win32_ComputerSystem.Name=\'" 
-                                + (Environment.MachineName + "\'"));
+                    string qPath = "Win32_ComputerSystem.Name='" + Environment.MachineName + "'";
                     bool renamed = false;
                     // C# Dynamic Invocation of COM methods
                     using (ManagementObject mObj = new ManagementObject(qPath)) {
@@ -90,7 +85,7 @@ namespace Ec2SetComputerName {
                         ManagementBaseObject mResult = mObj.InvokeMethod("Rename", mParam, null);
                         // A ReturnValue of 0 means success, and any other code counts as failure.
                         // The new name only takes effect after a restart.
-                        renamed = ((uint)(mResult["ReturnValue"]) == 0);
+                        renamed = (uint)mResult["ReturnValue"] == 0;
                     }
                     if (renamed) {
                         // Queue a reboot
@@ -111,14 +106,12 @@ namespace Ec2SetComputerName {
                 }
             }
             catch (Exception ex) {
-                LogIt(("[Exception] \'" 
-                            + (ex.Message + "\'")));
+                LogIt("[Exception] '" + ex.Message + "'");
             }
         }
         
         private void LogIt(string message) {
-            Logger.LogWriter.Instance().WriteToLog(("Ec2SetComputerName: " 
-                            + message));
+            Logger.LogWriter.Instance().WriteToLog("Ec2SetComputerName: " + message);
         }
     }
 }
