@@ -40,7 +40,6 @@ namespace Ec2GenerateCertificate
             kpg.Init(new KeyGenerationParameters(new SecureRandom(new CryptoApiRandomGenerator()), 2048));
             AsymmetricCipherKeyPair akp = kpg.GenerateKeyPair();
             X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
-            X509V1CertificateGenerator v1gen = new X509V1CertificateGenerator();
 
             X509Name x509Name = new X509Name(subjectName);
 
